@@ -11,12 +11,13 @@ namespace snmpcpuget
             string os = "linux"; //OSはlinux、windows、その他
             string community = "public"; // SNMPコミュニティ文字列
 
-            // Any arguments are read as address, os and community, in that order.
+            // Any arguments are read as address, os and community, in that order; missing ones keep
+            // the defaults above.
             if (args.Length != 0)
             {
                 address = args[0]; // SNMPエージェントのIPアドレス
-                os = args[1]; //OSはlinux、windows、その他
-                community = args[2]; // SNMPコミュニティ文字列
+                os = args.Length > 1 ? args[1] : os; //OSはlinux、windows、その他
+                community = args.Length > 2 ? args[2] : community; // SNMPコミュニティ文字列
             }
             else
             {
@@ -71,9 +72,8 @@ namespace snmpcpuget
                         // On success the second output line is always this fixed 100.
                         string cup_num = "100"; //次に確定するCPU使用率
 
-                        // This must stay exactly 22 characters, the length taken by Substring in
-                        // the match below. The prefix test keeps only hrProcessorLoad rows and
-                        // drops any later OIDs that GetBulk returns past the end of the column.
+                        // The prefix test below keeps only hrProcessorLoad rows and drops any later
+                        // OIDs that GetBulk returns past the end of the column.
                         string oidcpu = "1.3.6.1.2.1.25.3.3.1.2";
 
                         // cpu_cnt marks the first matching row so that it seeds the maximum. If no
@@ -87,7 +87,7 @@ namespace snmpcpuget
                         {
                            
                             //Oidの比較
-                            if (vb.Oid.ToString().Substring(0, 22) == oidcpu)
+                            if (vb.Oid.ToString().StartsWith(oidcpu, StringComparison.Ordinal))
                             {                            
                                 //各CPUで高い使用率を探索
                                 if (cpu_cnt == 0)

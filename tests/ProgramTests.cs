@@ -57,9 +57,13 @@ namespace snmpcpuget.Tests
                 "ip link set lo up; ip link add v0 type veth peer name v1; ip addr add 10.255.0.1/24 dev v0; " +
                 "ip link set v0 up; ip link set v1 up; exec dotnet \"$0\" 10.255.0.2 linux public", Program));
 
+        // With the address alone, os and community keep their defaults, linux and public.
         [Fact]
-        public void LinuxPrintsTheHighestProcessorLoad() =>
+        public void LinuxPrintsTheHighestProcessorLoad()
+        {
             Assert.Equal("47\n100\n", Run("dotnet", Program, "127.0.0.1", "linux", "public"));
+            Assert.Equal("47\n100\n", Run("dotnet", Program, "127.0.0.1"));
+        }
 
         [Fact]
         public void OtherOsPrintsTheHighestLoadAverage() =>
