@@ -70,7 +70,7 @@ namespace snmpcpuget
                     {
 
                         // On success the second output line is always this fixed 100.
-                        string cup_num = "100"; //次に確定するCPU使用率
+                        string cpu_num = "100"; //次に確定するCPU使用率
 
                         // The prefix test below keeps only hrProcessorLoad rows and drops any later
                         // OIDs that GetBulk returns past the end of the column.
@@ -114,7 +114,7 @@ namespace snmpcpuget
                         Console.WriteLine(cpu_tmp);
 
 
-                        Console.WriteLine(cup_num);
+                        Console.WriteLine(cpu_num);
                        
 
                     }
@@ -152,7 +152,7 @@ namespace snmpcpuget
                         // 2. For 25, 40 and 10 the output is 40.
                         int cpu_get = int.Parse(response.Pdu.VbList[0].Value.ToString());
                         int cpu_cmp = 0;
-                        string cup_num = "100"; //次に確定するCPU使用率
+                        string cpu_num = "100"; //次に確定するCPU使用率
 
                         //3個の値から高いCPU使用率を求める
                         for (int i = 1; i < 3; i=i+1)
@@ -168,7 +168,7 @@ namespace snmpcpuget
                         Console.WriteLine(cpu_get);
 
 
-                        Console.WriteLine(cup_num);
+                        Console.WriteLine(cpu_num);
 
                     }
                 }
